@@ -1,0 +1,90 @@
+using System.Diagnostics.CodeAnalysis;
+using TALDAREN.Framework.DataPipline.Abstractions;
+using TALDAREN.Framework.DataPipline.Models;
+using Autofac;
+
+namespace TALDAREN.Framework.DataPipline;
+
+/// <summary>
+/// 数据管道
+/// </summary>
+public class DataPipeline : IRunningControl
+{
+    private readonly List<IDataPipelineParts> _dataPipelineParts;
+    private readonly ILifetimeScope _currentScope;
+
+    /// <summary>
+    /// 当前管道所有组件
+    /// </summary>
+    public IReadOnlyCollection<IDataPipelineParts> DataPipelineParts => _dataPipelineParts.AsReadOnly();
+
+    /// <summary>
+    /// 构建一个新的数据管道
+    /// </summary>
+    /// <param name="dataPipelineParts">管道关联组件</param>
+    /// <param name="currentScope">Autofac当前上下文服务范围</param>
+    public DataPipeline(List<IDataPipelineParts> dataPipelineParts, ILifetimeScope currentScope)
+    {
+        _dataPipelineParts = dataPipelineParts ?? throw new ArgumentNullException(nameof(dataPipelineParts));
+        _currentScope = currentScope ?? throw new ArgumentNullException(nameof(currentScope));
+    }
+
+    /// <summary>
+    /// 开始管道操作
+    /// </summary>
+    public void Start() => _dataPipelineParts.ForEach(p => (p as IRunningControl)?.Start());
+
+    /// <summary>
+    /// 停止管道操作
+    /// </summary>
+    public void Stop()
+    {
+        _dataPipelineParts.ForEach(p => (p as IRunningControl)?.Stop());
+        _currentScope.Dispose();
+    }
+
+    /// <summary>
+    /// 获取调试用信息
+    /// </summary>
+    public List<PipelineDebugInfo> CurrentDebugInfo() => _dataPipelineParts.Select(p =>
+                      {
+                          IDataPipelineParts<IDataPipelinePartsConfig>? cp = null;
+
+                          if (p is IDataPipelineParts<IDataPipelinePartsConfig>)
+                          {
+                              cp = (IDataPipelineParts<IDataPipelinePartsConfig>)p;
+                          }
+                          else if (p is IPipelinePartsDecorator)
+                          {
+                              cp = ((IPipelinePartsDecorator)p).Inner as IDataPipelineParts<IDataPipelinePartsConfig>;
+                          }
+
+                          if (p is IQueueCacheable)
+                          {
+                              var info = new PipelineDebugInfo {PartsID = p.ID, IsQueuecaCheable = true, QueueLength = ((IQueueCacheable)p).CurrentQueueLength, Conifg = cp?.Config};
+                              return info;
+                          }
+
+                          return new PipelineDebugInfo {PartsID = p.ID, IsQueuecaCheable = false, Conifg = cp?.Config};
+                      })
+                      .ToList();
+}
+
+public record DataPipelineEvent : EventBus.Events.IntegrationEvent
+{
+    public string Topic { get; set; }
+
+    public List<DataMessage> DataMessages { get; set; }
+
+
+    public DataPipelineEvent()
+    {
+    }
+
+
+    public DataPipelineEvent(string topic, List<DataMessage> messages)
+    {
+        this.Topic = topic;
+        this.DataMessages = messages;
+    }
+}

@@ -1,0 +1,74 @@
+using TALDAREN.Framework.DataPipline.Abstractions;
+using TALDAREN.Framework.DataPipline.DataProcessingUnitImpl;
+using TALDAREN.Framework.DataPipline.Models;
+using DynamicExpresso;
+using Microsoft.Extensions.Logging;
+using SYC.Threading;
+using System;
+using System.Globalization;
+
+namespace TALDAREN.Framework.DataPipline.DataSourceImpl
+{
+    public abstract class DynamicExpressoDataSource<T> : DataSourceBase<T> where T : IDataSourceConfig
+    {
+        private readonly ILogger _logger;
+
+        protected readonly Interpreter _interpreter;
+
+        protected DynamicExpressoDataSource(T config, PubSubClient pubSubClient) : base(config, pubSubClient)
+        {
+            _logger = ApplicationLogging.CreateLogger(GetType().FullName);
+            _interpreter = new Interpreter();
+            _interpreter.SetVariable("this", new ProcessingMethods());
+            _interpreter.SetDefaultNumberType(DefaultNumberType.Decimal);
+        }
+
+        protected void SetExpressionVariable(string name, object value)
+        {
+            if (value == null)
+            {
+                _interpreter.SetVariable(name, null);
+                return;
+            }
+            if (value is decimal)
+            {
+                _interpreter.SetVariable(name, (decimal)value);
+                return;
+            }
+            if (value is bool)
+            {
+                _interpreter.SetVariable(name, (bool)value);
+                return;
+            }
+            if (value is string str)
+            {
+                _interpreter.SetVariable(name, str);
+                return;
+            }
+            if (value is DateTime)
+            {
+                _interpreter.SetVariable(name, (DateTime)value);
+                return;
+            }
+            if (decimal.TryParse((value != null) ? value.ToString() : null, NumberStyles.Float, CultureInfo.CurrentCulture, out var D))
+            {
+                _interpreter.SetVariable(name, D);
+                return;
+            }
+            _interpreter.SetVariable(name, value);
+        }
+
+        protected bool? ExecuteExpression(string expression)
+        {
+            try
+            {
+                return _interpreter.Eval<bool>(expression);
+            }
+            catch (Exception exception)
+            {
+                _logger.LogWarning(exception, "Execute expression failed");
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TALDAREN.Framework.DataPipline.Models
+{
+    public class ProcessintParamterInfo
+    {
+        public string Name { get; set; }
+
+        public string Descript { get; set; }
+    }
+}

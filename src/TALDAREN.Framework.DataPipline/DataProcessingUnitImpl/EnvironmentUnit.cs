@@ -1,0 +1,46 @@
+using TALDAREN.Framework.DataPipline.Abstractions;
+using TALDAREN.Framework.DataPipline.Models;
+using System;
+using System.Collections.Generic;
+
+namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
+{
+    /// <summary>
+    /// 环境参数单元 用于提供环境参数
+    /// </summary>
+    public class EnvironmentUnit : DataProcessingUnitBase<EnvironmentUnitConfig>
+    {
+        protected override void Process(List<DataMessage> messages)
+        {
+
+            messages.ForEach(p =>
+            {
+
+                p.UpdateProcessFlowInfo(this, new ProcessFlowPayload()
+                {
+                    Data = new Dictionary<string, object>
+                    {
+                        {
+                            "记录时间", p.CreateTime
+                        },
+                        {
+                            "_id", System.DateTime.Now.Ticks
+                        }
+                    }
+                });
+            });
+        }
+
+        /// <summary>
+        /// 配置父数据管道信息
+        /// </summary>
+        /// <param name="parentPipeline">父数据管道信息</param>
+        public override void Configure(List<IDataPipelineParts> parentPipeline)
+        {
+        }
+
+        public EnvironmentUnit(EnvironmentUnitConfig config) : base(config)
+        {
+        }
+    }
+}
