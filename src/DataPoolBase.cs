@@ -1,11 +1,10 @@
 using TALDAREN.Framework.DataPipline.Const;
-using TALDAREN.Framework.DataPipline.Exceptions;
 using TALDAREN.Framework.DataPipline.Models;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SYC.Threading;
+using WELDEREX.Threading;
 
 namespace TALDAREN.Framework.DataPipline.Abstractions
 {

@@ -2,7 +2,7 @@ using TALDAREN.Framework.DataPipline.Abstractions;
 using TALDAREN.Framework.DataPipline.Const;
 using TALDAREN.Framework.DataPipline.Models;
 using Microsoft.Extensions.Logging;
-using SYC.Threading;
+using WELDEREX.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;

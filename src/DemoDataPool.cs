@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using SYC.Threading;
+using WELDEREX.Threading;
 using System.Collections.Generic;
 using TALDAREN.Framework.DataPipline.Abstractions;
 using TALDAREN.Framework.DataPipline.Models;

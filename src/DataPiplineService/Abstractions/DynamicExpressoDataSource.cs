@@ -3,7 +3,7 @@ using TALDAREN.Framework.DataPipline.DataProcessingUnitImpl;
 using TALDAREN.Framework.DataPipline.Models;
 using DynamicExpresso;
 using Microsoft.Extensions.Logging;
-using SYC.Threading;
+using WELDEREX.Threading;
 using System;
 using System.Globalization;
 

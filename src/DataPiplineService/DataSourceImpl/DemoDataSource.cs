@@ -1,7 +1,7 @@
 using TALDAREN.Framework.DataPipline.Abstractions;
 using TALDAREN.Framework.DataPipline.Models;
 using Microsoft.Extensions.Logging;
-using SYC.Threading;
+using WELDEREX.Threading;
 
 namespace TALDAREN.Framework.DataPipline.DataSourceImpl
 {

@@ -79,6 +79,20 @@ namespace TALDAREN.Framework.DataPipline.Abstractions
     }
 
     /// <summary>
+    /// 数据源的配置器
+    /// </summary>
+    public interface IDataSourceConfig : IDataPipelinePartsConfig
+    {
+    }
+
+    /// <summary>
+    /// 允许丢弃过期数据的组件配置（等待队列只保留最新1条）
+    /// </summary>
+    public interface IAllowDiscard
+    {
+    }
+
+    /// <summary>
     /// 数据处理模块所包含的数据池
     /// </summary>
     public interface IDataPoolConfig :IDataPipelinePartsConfig

@@ -1,7 +1,7 @@
 using TALDAREN.Framework.DataPipline.Const;
 using TALDAREN.Framework.DataPipline.Models;
 using Newtonsoft.Json;
-using SYC.Threading;
+using WELDEREX.Threading;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

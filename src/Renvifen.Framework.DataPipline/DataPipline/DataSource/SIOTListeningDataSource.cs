@@ -1,5 +1,4 @@
 using TALDAREN.Framework.DataPipline.Abstractions;
-using TALDAREN.Framework.DataPipline.ExpressionAdapters;
 using TALDAREN.Framework.DataPipline.Models;
 using TALDAREN.Framework.DataPipline.Models.Metadata;
 using TALDAREN.Unit.RuntimeValue.Abstractions;
@@ -10,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TALDAREN.EventBus;
-using SYC.Threading;
+using WELDEREX.Threading;
 
 namespace TALDAREN.Framework.DataPipline.DataSourceImpl;
 

@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TALDAREN.EventBus;
-using SYC.Threading;
+using WELDEREX.Threading;
 
 namespace TALDAREN.Framework.DataPipline.DataSourceImpl;
 

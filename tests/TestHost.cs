@@ -1,0 +1,117 @@
+using System.Collections.Concurrent;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using TALDAREN.EventBus;
+using TALDAREN.EventBus.Abstractions;
+using TALDAREN.Framework.DataPipline.Abstractions;
+using TALDAREN.Framework.DataPipline.Builder;
+using TALDAREN.Framework.DataPipline.Extensions;
+using TALDAREN.Framework.DataPipline.Models;
+using TALDAREN.Framework.DataPipline.Services;
+using TALDAREN.Unit;
+using TALDAREN.Unit.RuntimeValue.Abstractions;
+using TALDAREN.Unit.Variable.Abstractions;
+using WELDEREX.Threading;
+
+namespace TALDAREN.Framework.DataPipline.Tests;
+
+/// <summary>
+/// 按宿主的方式接入本库：AddDataPipline、Autofac、进程内事件总线、设备替身、UseDataPipline
+/// </summary>
+public sealed class TestHost : IDisposable
+{
+    /// <summary>
+    /// 经 ApplicationLogging 写出的日志（类别, 内容）
+    /// </summary>
+    public static readonly ConcurrentQueue<(string Category, string Message)> Logs = new();
+
+    static TestHost() => ApplicationLogging.LoggerFactory = LoggerFactory.Create(b => b.AddProvider(new CaptureProvider()).SetMinimumLevel(LogLevel.Information));
+
+    private readonly IContainer _container;
+
+    public TestHost(params string[] tags)
+    {
+        Device = new InMemoryVariableDevice(tags);
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddDataPipline();
+        services.AddSingleton<IEventBus, InMemoryEventBus>();
+        services.AddSingleton<IVariableDataCache>(Device);
+        services.AddSingleton<IVariableQueryService>(Device);
+        services.AddSingleton<IVariableTypeDeterminer>(Device);
+        var builder = new ContainerBuilder();
+        builder.Populate(services);
+        _container = builder.Build();
+        new ApplicationBuilder(new AutofacServiceProvider(_container)).UseDataPipline();
+    }
+
+    public InMemoryVariableDevice Device { get; }
+
+    public T Get<T>() where T : notnull => _container.Resolve<T>();
+
+    public DataSourceBuilder Source(IDataSourceConfig config) => new DataSourceBuilder(Get<DataPipelineFactory>()).WithConfig(config);
+
+    /// <summary>
+    /// 构建并启动管道
+    /// </summary>
+    public DataPipeline Start(DataPipelineBuilderBase builder, string type = "Test", string id = "1")
+    {
+        var pipeline = Get<DataPipelineBuilder>().BuildDataPipeline(builder);
+        Get<DataPipelineService>().InitPipeline(type, id, pipeline);
+        return pipeline;
+    }
+
+    /// <summary>
+    /// 订阅一个主题，收到的消息放入队列
+    /// </summary>
+    public Inbox Listen(string topic)
+    {
+        var inbox = new Inbox();
+        var client = Get<PubSubClient>();
+        client.Init("test:" + topic);
+        client.AddSubscriptionTopic(topic, inbox.Add);
+        return inbox;
+    }
+
+    public void Write(string tag, object value) => Device.WriteVariableAsync(new() { { tag, value } }, default, null, null).Wait();
+
+    public void Dispose()
+    {
+        Get<DataPipelineService>().ReleaseAllPipeline();
+        _container.Dispose();
+    }
+
+    public sealed class Inbox
+    {
+        private readonly BlockingCollection<DataPipelineEvent> _events = new();
+
+        public void Add(DataPipelineEvent e) => _events.Add(e);
+
+        /// <summary>
+        /// 等待下一条消息的数据（超时为 null）
+        /// </summary>
+        public Dictionary<string, object>? Next(double seconds = 5) =>
+            _events.TryTake(out var e, TimeSpan.FromSeconds(seconds)) ? e.DataMessages.Single().GetFlowDynamicParamMap() : null;
+    }
+
+    private sealed class CaptureProvider : ILoggerProvider
+    {
+        public ILogger CreateLogger(string categoryName) => new CaptureLogger(categoryName);
+
+        public void Dispose()
+        {
+        }
+
+        private sealed class CaptureLogger(string category) : ILogger
+        {
+            public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+            public bool IsEnabled(LogLevel logLevel) => true;
+
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) => Logs.Enqueue((category, formatter(state, exception)));
+        }
+    }
+}
