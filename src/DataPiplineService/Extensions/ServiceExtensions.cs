@@ -34,6 +34,7 @@ namespace TALDAREN.Framework.DataPipline.Extensions
             services.AddTransient<JsonParseProcessingUnit>();
             services.AddTransient<XMLParseProcessingUnit>();
             services.AddSingleton<DynamicExpressResultLastValueShareCache>();
+            services.AddSingleton<ProcessingMethodDescriptionService>();
             return services;
         }
 
