@@ -32,7 +32,7 @@ public class DataPipeline : IRunningControl
     /// <summary>
     /// 开始管道操作
     /// </summary>
-    public void Start() => _dataPipelineParts.ForEach(p => (p as IRunningControl)?.Start());
+    public void Start() => Enumerable.Reverse(_dataPipelineParts).ToList().ForEach(p => (p as IRunningControl)?.Start()); // 从数据池往前启动，组件先订阅再由前一组件发布
 
     /// <summary>
     /// 停止管道操作
