@@ -8,6 +8,9 @@ using TALDAREN.EventBus;
 using TALDAREN.EventBus.Abstractions;
 using TALDAREN.Framework.DataPipline.Abstractions;
 using TALDAREN.Framework.DataPipline.Builder;
+using TALDAREN.Framework.DataPipline.DataPoolImpl;
+using TALDAREN.Framework.DataPipline.DataSourceImpl;
+using TALDAREN.Framework.DataPipline.Models.Metadata;
 using TALDAREN.Framework.DataPipline.Extensions;
 using TALDAREN.Framework.DataPipline.Models;
 using TALDAREN.Framework.DataPipline.Services;
@@ -76,6 +79,29 @@ public sealed class TestHost : IDisposable
         return inbox;
     }
 
+    /// <summary>
+    /// 以 DemoDataSource 的 TestData 为输入，经一个处理单元到数据池，返回数据池宣告的数据
+    /// </summary>
+    public Dictionary<string, object>? Run(IDataProcessingUnitConfig unit, Dictionary<string, object> input)
+    {
+        var table = Guid.NewGuid().ToString("N");
+        var inbox = Listen("TableComplete#" + table);
+        Start(Source(new DemoDataSourceConfig(table, 1, input)).AddProcessingUnit().WithConfig(unit)
+            .ToPool().WithConfig(new EmptyDemoDataPoolConfig(table, new MetadataBasicInfo { ID = table })), id: table);
+        return inbox.Next();
+    }
+
+    /// <summary>
+    /// 直接调用处理单元处理一条消息，返回该单元的处理记录
+    /// </summary>
+    public static ProcessFlowInfo Handle(DataProcessingUnitBase unit, Dictionary<string, object> input)
+    {
+        var message = new DataMessage { ProcessFlowInfos = new() { new ProcessFlowInfo { NodeID = "source", Payload = new ProcessFlowPayload { Data = input } } } };
+        message.AddProcessFlowInfo(unit);
+        unit.Handle(new() { message });
+        return message.ProcessFlowInfos!.Last();
+    }
+
     public void Write(string tag, object value) => Device.WriteVariableAsync(new() { { tag, value } }, default, null, null).Wait();
 
     public void Dispose()
@@ -91,10 +117,14 @@ public sealed class TestHost : IDisposable
         public void Add(DataPipelineEvent e) => _events.Add(e);
 
         /// <summary>
+        /// 等待下一条消息（超时为 null）
+        /// </summary>
+        public DataMessage? NextMessage(double seconds = 5) => _events.TryTake(out var e, TimeSpan.FromSeconds(seconds)) ? e.DataMessages.Single() : null;
+
+        /// <summary>
         /// 等待下一条消息的数据（超时为 null）
         /// </summary>
-        public Dictionary<string, object>? Next(double seconds = 5) =>
-            _events.TryTake(out var e, TimeSpan.FromSeconds(seconds)) ? e.DataMessages.Single().GetFlowDynamicParamMap() : null;
+        public Dictionary<string, object>? Next(double seconds = 5) => NextMessage(seconds)?.GetFlowDynamicParamMap();
     }
 
     private sealed class CaptureProvider : ILoggerProvider
