@@ -28,7 +28,17 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
 
                     var exp = ReplaceExpression(Config.Expression);
-                    var result = _interpreter.Eval<bool>(exp);
+                    bool result;
+                    try
+                    {
+                        result = _interpreter.Eval<bool>(exp);
+                    }
+                    catch
+                    {
+                        // 表达式无法执行时也记录本次的值，下一条消息的PREVALUE、Change才有前值
+                        _lastFlowDynamicParamMap = dataMap;
+                        throw;
+                    }
 
                     bool isFalseStop = !Config.IsCalculationOnly && !result;
 
