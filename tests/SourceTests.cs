@@ -33,7 +33,7 @@ public class SourceTests
         var falling = Start(host, Listening("falling", "T > 5", ConditionDetail.变假, false), "falling");
         var changed = Start(host, Listening("changed", "T > 5", ConditionDetail.变化, false), "changed");
 
-        foreach (var value in new[] { 1m, 9m, 2m, 8m, 3m })
+        foreach (var value in new[] { 1m, 9m, 7m, 2m, 8m, 3m })
         {
             host.Write("T", value);
         }
