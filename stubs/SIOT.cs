@@ -44,25 +44,13 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
     public record TagValueChanged(string Name, object? OldValue, object? NewValue);
 
     /// <summary>
-    /// 标签变更事件参数
+    /// 标签变更事件参数（来源、时间与用户本库不读取）
     /// </summary>
     public class TagChangedEventArgs : EventArgs
     {
-        public TagChangedEventArgs(IReadOnlyList<TagValueChanged> changeds, string? source, DateTime changeTime, string? userName)
-        {
-            Changeds = changeds;
-            Source = source;
-            ChangeTime = changeTime;
-            UserName = userName;
-        }
+        public TagChangedEventArgs(IReadOnlyList<TagValueChanged> changeds, string? source, DateTime changeTime, string? userName) => Changeds = changeds;
 
         public IReadOnlyList<TagValueChanged> Changeds { get; }
-
-        public string? Source { get; }
-
-        public DateTime ChangeTime { get; }
-
-        public string? UserName { get; }
     }
 
     /// <summary>

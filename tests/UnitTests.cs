@@ -1,5 +1,8 @@
 using Microsoft.Extensions.Logging.Abstractions;
+using TALDAREN.Framework.DataPipline.Abstractions;
+using TALDAREN.Framework.DataPipline.DataPoolImpl;
 using TALDAREN.Framework.DataPipline.DataProcessingUnitImpl;
+using TALDAREN.Framework.DataPipline.DataSourceImpl;
 using TALDAREN.Framework.DataPipline.Services;
 using TALDAREN.Unit.RuntimeValue.Abstractions;
 using TALDAREN.Unit.RuntimeValue.Models;
@@ -13,9 +16,9 @@ public class UnitTests
     {
         using var host = new TestHost();
         var inbox = host.Listen("TableComplete#environment");
-        host.Start(host.Source(new DataSourceImpl.DemoDataSourceConfig("source", 1, new()))
+        host.Start(host.Source(new DemoDataSourceConfig("source", 1, new()))
             .AddProcessingUnit().WithConfig(new EnvironmentUnitConfig("environment"))
-            .ToPool().WithConfig(new DataPoolImpl.EmptyDemoDataPoolConfig("pool", new() { ID = "environment" })));
+            .ToPool().WithConfig(new EmptyDemoDataPoolConfig("pool", new() { ID = "environment" })));
 
         var message = inbox.NextMessage()!;
         var data = message.GetFlowDynamicParamMap();
@@ -32,7 +35,7 @@ public class UnitTests
         Assert.Equal(false, data?["大于5"]);
     }
 
-    private static T Started<T>(T unit) where T : Abstractions.IRunningControl
+    private static T Started<T>(T unit) where T : IRunningControl
     {
         unit.Start();
         return unit;
