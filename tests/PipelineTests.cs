@@ -28,23 +28,22 @@ public class PipelineTests
         Assert.Null(inbox.Next(2));
     }
 
-    private static DataPipelineBuilderBase EmptyPipeline(TestHost host, string id) =>
-        host.Source(new DemoDataSourceConfig(id, 1, new())).ToPool().WithConfig(new EmptyDemoDataPoolConfig(id + "-pool", new MetadataBasicInfo { ID = id }));
+    private static TestHost.Inbox EmptyPipeline(TestHost host, string table, string type, string id) =>
+        host.StartToTable(host.Source(new DemoDataSourceConfig(table, 1, new())).ToPool(), table, type, id);
 
     [Fact]
     public void InitPipelineReplacesTheRunningOneAndReleaseGoesByTypeThenAll()
     {
         using var host = new TestHost();
         var service = host.Get<DataPipelineService>();
-        var old = host.Listen("TableComplete#old");
-        host.Start(EmptyPipeline(host, "old"), "Alarm", "1");
+        var old = EmptyPipeline(host, "old", "Alarm", "1");
         Assert.NotNull(old.Next());
-        host.Start(EmptyPipeline(host, "new"), "Alarm", "1");
+        EmptyPipeline(host, "new", "Alarm", "1");
         old.Next(0.1);
         Assert.Null(old.Next(2));
 
-        host.Start(EmptyPipeline(host, "second"), "Alarm", "2");
-        host.Start(EmptyPipeline(host, "filing"), "Filing", "1");
+        EmptyPipeline(host, "second", "Alarm", "2");
+        EmptyPipeline(host, "filing", "Filing", "1");
         Assert.Equal(new[] { "Alarm_1", "Alarm_2", "Filing_1" }, service.DataPipeline.Keys.Order());
         service.ReleasePipeline("Alarm");
         Assert.Equal(new[] { "Filing_1" }, service.DataPipeline.Keys);

@@ -1,6 +1,5 @@
 using TALDAREN.Framework.DataPipline.Abstractions;
 using TALDAREN.Framework.DataPipline.Const;
-using TALDAREN.Framework.DataPipline.DataPoolImpl;
 using TALDAREN.Framework.DataPipline.DataSourceImpl;
 using TALDAREN.Framework.DataPipline.Models;
 using TALDAREN.Framework.DataPipline.Models.Metadata;
@@ -15,12 +14,7 @@ public class SourceTests
     /// <summary>
     /// 启动 数据源 → 数据池 管道，返回数据池宣告的收件箱
     /// </summary>
-    private static TestHost.Inbox Start(TestHost host, IDataSourceConfig config, string table)
-    {
-        var inbox = host.Listen("TableComplete#" + table);
-        host.Start(host.Source(config).ToPool().WithConfig(new EmptyDemoDataPoolConfig(table + "-pool", new MetadataBasicInfo { ID = table })), id: table);
-        return inbox;
-    }
+    private static TestHost.Inbox Start(TestHost host, IDataSourceConfig config, string table) => host.StartToTable(host.Source(config).ToPool(), table);
 
     private static SIOTListeningDataSourceConfig Listening(string id, string expression, ConditionDetail detail, bool isListenToTableVariable, int? frequency = null) =>
         new(id, Table(id, "T"), expression, detail, frequency, TimeUnit.秒, false, isListenToTableVariable);

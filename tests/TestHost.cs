@@ -80,15 +80,22 @@ public sealed class TestHost : IDisposable
     }
 
     /// <summary>
+    /// 以元数据为 table 的 EmptyDemoDataPool 结束管道并启动，返回数据池宣告的收件箱
+    /// </summary>
+    public Inbox StartToTable(DataPoolBuilder pool, string table, string type = "Test", string? id = null)
+    {
+        var inbox = Listen("TableComplete#" + table);
+        Start(pool.WithConfig(new EmptyDemoDataPoolConfig(table + "-pool", new MetadataBasicInfo { ID = table })), type, id ?? table);
+        return inbox;
+    }
+
+    /// <summary>
     /// 以 DemoDataSource 的 TestData 为输入，经一个处理单元到数据池，返回数据池宣告的数据
     /// </summary>
     public Dictionary<string, object>? Run(IDataProcessingUnitConfig unit, Dictionary<string, object> input)
     {
         var table = Guid.NewGuid().ToString("N");
-        var inbox = Listen("TableComplete#" + table);
-        Start(Source(new DemoDataSourceConfig(table, 1, input)).AddProcessingUnit().WithConfig(unit)
-            .ToPool().WithConfig(new EmptyDemoDataPoolConfig(table, new MetadataBasicInfo { ID = table })), id: table);
-        return inbox.Next();
+        return StartToTable(Source(new DemoDataSourceConfig(table, 1, input)).AddProcessingUnit().WithConfig(unit).ToPool(), table).Next();
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using TALDAREN.Framework.DataPipline.Abstractions;
-using TALDAREN.Framework.DataPipline.DataPoolImpl;
 using TALDAREN.Framework.DataPipline.DataProcessingUnitImpl;
 using TALDAREN.Framework.DataPipline.DataSourceImpl;
 using TALDAREN.Framework.DataPipline.Services;
@@ -15,12 +14,8 @@ public class UnitTests
     public void EnvironmentUnitAddsTheMessageTimeAndAnId()
     {
         using var host = new TestHost();
-        var inbox = host.Listen("TableComplete#environment");
-        host.Start(host.Source(new DemoDataSourceConfig("source", 1, new()))
-            .AddProcessingUnit().WithConfig(new EnvironmentUnitConfig("environment"))
-            .ToPool().WithConfig(new EmptyDemoDataPoolConfig("pool", new() { ID = "environment" })));
-
-        var message = inbox.NextMessage()!;
+        var message = host.StartToTable(host.Source(new DemoDataSourceConfig("source", 1, new()))
+            .AddProcessingUnit().WithConfig(new EnvironmentUnitConfig("environment")).ToPool(), "environment").NextMessage()!;
         var data = message.GetFlowDynamicParamMap();
         Assert.Equal(message.CreateTime, data[ModelConst.TimeStampName]);
         Assert.IsType<long>(data[ModelConst.IdName]);
