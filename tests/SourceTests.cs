@@ -48,16 +48,22 @@ public class SourceTests
         var given = Listening("given", "", ConditionDetail.Unknow, true);
         given.ListenTags = new[] { "U" };
         var byTags = Start(host, given, "given");
+        var givenGated = Listening("givenGated", "U > 5", ConditionDetail.Unknow, true);
+        givenGated.ListenTags = new[] { "U" };
+        var gatedByTags = Start(host, givenGated, "givenGated");
 
         host.Write("T", 1m);
         host.Write("T", 9m);
         host.Write("U", 2m);
+        host.Write("U", 7m);
 
         Assert.Equal(new object?[] { 1m, 9m }, new[] { every.Next(), every.Next() }.Select(p => p?["fT"]));
         Assert.Equal(9m, gated.Next()?["fT"]);
         var data = byTags.Next();
         Assert.Equal("U", data?[SIOTListeningDataSource.ChangedTagName]);
         Assert.Equal(9m, data?["fT"]);
+        Assert.Equal("U", gatedByTags.Next()?[SIOTListeningDataSource.ChangedTagName]);
+        Assert.Null(gatedByTags.Next(0.5));
     }
 
     [Fact]

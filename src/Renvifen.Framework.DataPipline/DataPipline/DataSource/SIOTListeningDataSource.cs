@@ -72,6 +72,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
         if (this.Config.ListenTags != null)
         {
             this.ListenTags = this.Config.ListenTags.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
+            this.ExpressionnTags = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression).Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
         }
         else if (this.Config.IsListenToTableVariable)
         {
