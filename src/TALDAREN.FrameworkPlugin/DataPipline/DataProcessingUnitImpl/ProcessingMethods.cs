@@ -35,7 +35,7 @@ public class ProcessingMethods
 
     public static ProcessintMethodInfo[] GetInfos()
     {
-        return typeof(ProcessingMethods).GetMethods(BindingFlags.Public | BindingFlags.Instance)
+        return typeof(ProcessingMethods).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
             .Select(x => new ProcessintMethodInfo()
             {
                 Name = x.Name,
@@ -81,9 +81,10 @@ public class ProcessingMethods
         switch (unit?.ToString())
         {
             case "Y":
-                return dateB.Year - dateA.Year;
+                return DATEDIF(a, b, "M") / 12;
             case "M":
-                return dateB.Month - dateA.Month;
+                var months = (dateB.Year - dateA.Year) * 12 + dateB.Month - dateA.Month;
+                return dateA.AddMonths(months) > dateB ? months - 1 : months;
             case "D":
                 return (int)Math.Floor((dateB - dateA).TotalDays);
             case "h":
@@ -295,8 +296,8 @@ public class ProcessingMethods
 
         if (businessDays > fullWeekCount * 7)
         {
-            int firstDayOfWeek = (int)firstDay.DayOfWeek;
-            int lastDayOfWeek = (int)lastDay.DayOfWeek;
+            int firstDayOfWeek = firstDay.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)firstDay.DayOfWeek;
+            int lastDayOfWeek = lastDay.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)lastDay.DayOfWeek;
             if (lastDayOfWeek < firstDayOfWeek)
                 lastDayOfWeek += 7;
             if (firstDayOfWeek <= 6)
@@ -381,7 +382,7 @@ public class ProcessingMethods
     {
         long minValue = Decimal.ToInt64(min);
         long maxValue = Decimal.ToInt64(max);
-        return (decimal)new Random().NextInt64(minValue, maxValue);
+        return (decimal)new Random().NextInt64(minValue, maxValue + 1);
     }
 
     public decimal ROUND(decimal value, decimal digits)
@@ -391,12 +392,12 @@ public class ProcessingMethods
 
     public decimal ROUNDUP(decimal value, decimal digits)
     {
-        return Round(value, digits, MidpointRounding.ToPositiveInfinity);
+        return Round(value, digits, value < 0 ? MidpointRounding.ToNegativeInfinity : MidpointRounding.ToPositiveInfinity);
     }
 
     public decimal ROUNDDOWN(decimal value, decimal digits)
     {
-        return Round(value, digits, MidpointRounding.ToNegativeInfinity);
+        return Round(value, digits, MidpointRounding.ToZero);
     }
 
     public decimal SUM(params object[] values)
@@ -473,7 +474,7 @@ public class ProcessingMethods
             throw new ArgumentException("输入值必须介于 1 到 255 之间的数字");
         }
         var bytes = new byte[] { Convert.ToByte(source) };
-        return System.Text.Encoding.Default.GetString(bytes);
+        return System.Text.Encoding.Latin1.GetString(bytes);
     }
     public string CONCATENATE(params object[] inputs)
     {
@@ -484,7 +485,7 @@ public class ProcessingMethods
     public string LEFT(object input, decimal length)
     {
         string source = ChangeType<string>(input);
-        int length2 = ChangeType<int>(length);
+        int length2 = Math.Min(ChangeType<int>(length), source.Length);
         return source.Substring(0, length2);
     }
 
@@ -527,7 +528,7 @@ public class ProcessingMethods
     public string RIGHT(object input, decimal length)
     {
         string source = ChangeType<string>(input);
-        int length2 = ChangeType<int>(length);
+        int length2 = Math.Min(ChangeType<int>(length), source.Length);
         return source.Substring(source.Length - length2, length2);
     }
 
