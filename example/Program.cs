@@ -33,7 +33,7 @@ app.UseDataPipline();
 var metadata = new SIOTMetadataInfo { ID = "温度表", MetadataFieldInfos = new() { new SIOTMetadataFieldInfo { Name = "温度", VariableName = "Temp" } } };
 var pipeline = app.Services.GetRequiredService<DataPipelineBuilder>().BuildDataPipeline(
     new DataSourceBuilder(app.Services.GetRequiredService<DataPipelineFactory>())
-        .WithConfig(new SIOTListeningDataSourceConfig("温度监听", metadata, "Temp > 50", ConditionDetail.变真, null, TimeUnit.Unknow, false, false))
+        .WithConfig(new SIOTListeningDataSourceConfig("温度监听", metadata, "Temp > 50", ConditionDetail.变真, null, TimeUnit.Unknow, true, false))
         .AddProcessingUnit().WithConfig(new FormulaCalculationUnitConfig("华氏换算", "温度 * 1.8 + 32", "华氏温度"))
         .AddProcessingUnit().WithConfig(new LogicalJudgmentUnitConifg("超温判断", "华氏温度 > 170", "超温", true))
         .AddProcessingUnit().WithConfig(new SIOTWriteDataProcessingUnitConfig("报警写入", new() { { "Alarm", "超温" } }))

@@ -91,7 +91,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                     var childnodes = childNodes[key];
                     for (var i = 0; i < childnodes.Count; i++)
                     {
-                        if (childnodes[i].HasChildNodes)
+                        if (childnodes[i].HasChildNodes || childnodes[i].NodeType is XmlNodeType.Element or XmlNodeType.Comment)
                         {
                             var nextPreFix = childnodes.Count > 1 ? JoinPrefix(prefix, $"{childnodes[i].Name}[{i}]", true) : JoinPrefix(prefix, childnodes[i].Name ?? "", true);
                             ParseXmlNode(childnodes[i], nextPreFix, dict);

@@ -57,7 +57,7 @@ public class PipelineTests
         using var host = new TestHost("x");
         var inbox = host.Listen("TableComplete#judged");
         var metadata = new SIOTMetadataInfo { ID = "judged", MetadataFieldInfos = new() { new() { Name = "x", VariableName = "x" } } };
-        host.Start(host.Source(new SIOTListeningDataSourceConfig("listen", metadata, "", ConditionDetail.Unknow, null, TimeUnit.Unknow, false, true))
+        host.Start(host.Source(new SIOTListeningDataSourceConfig("listen", metadata, "", ConditionDetail.Unknow, null, TimeUnit.Unknow, true, true))
             .AddProcessingUnit().WithConfig(new LogicalJudgmentUnitConifg("judge", "10 / x > 1"))
             .AddProcessingUnit().WithConfig(new DemoUnitConfig("after", new() { { "after", true } }))
             .ToPool().WithConfig(new DemoDataPoolConfig("pool", metadata)));

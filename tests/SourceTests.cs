@@ -17,7 +17,7 @@ public class SourceTests
     private static TestHost.Inbox Start(TestHost host, IDataSourceConfig config, string table) => host.StartToTable(host.Source(config).ToPool(), table);
 
     private static SIOTListeningDataSourceConfig Listening(string id, string expression, ConditionDetail detail, bool isListenToTableVariable, int? frequency = null) =>
-        new(id, Table(id, "T"), expression, detail, frequency, TimeUnit.秒, false, isListenToTableVariable);
+        new(id, Table(id, "T"), expression, detail, frequency, TimeUnit.秒, true, isListenToTableVariable);
 
     [Fact]
     public void ListeningSourcePublishesByConditionDetail()
@@ -51,6 +51,9 @@ public class SourceTests
         var givenGated = Listening("givenGated", "U > 5", ConditionDetail.Unknow, true);
         givenGated.ListenTags = new[] { "U" };
         var gatedByTags = Start(host, givenGated, "givenGated");
+        var unfilled = Listening("unfilled", "", ConditionDetail.Unknow, true);
+        unfilled.IsFillMetadataVariableValue = false;
+        var withoutValues = Start(host, unfilled, "unfilled");
 
         host.Write("T", 1m);
         host.Write("T", 9m);
@@ -64,6 +67,7 @@ public class SourceTests
         Assert.Equal(9m, data?["fT"]);
         Assert.Equal("U", gatedByTags.Next()?[SIOTListeningDataSource.ChangedTagName]);
         Assert.Null(gatedByTags.Next(0.5));
+        Assert.Equal(new[] { SIOTListeningDataSource.ChangedTagName }, withoutValues.Next()?.Keys);
     }
 
     [Fact]

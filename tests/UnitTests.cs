@@ -46,7 +46,7 @@ public class UnitTests
         Assert.False(rise.IsBreak || rise.IsError);
         Assert.True(TestHost.Handle(previous, new() { { "x", 2 } }).IsBreak);
 
-        var counter = Started(new LogicalJudgmentUnit(new LogicalJudgmentUnitConifg("counter", "(Change(x, 100)) == 4"), cache));
+        var counter = Started(new LogicalJudgmentUnit(new LogicalJudgmentUnitConifg("counter", "Change(x, 100) * 2 == 8"), cache));
         TestHost.Handle(counter, new() { { "x", 98 } });
         Assert.Equal(true, TestHost.Handle(counter, new() { { "x", 2 } }).Payload?.Data["LogicalJudgmentResultDataKey"]);
     }
@@ -114,8 +114,8 @@ public class UnitTests
     public void XmlParseGivesPathValues()
     {
         using var host = new TestHost();
-        var data = host.Run(new XMLParseProcessingUnitConfig("xml", "xml"), new() { { "xml", """<root id="1"><item>a</item><item>b</item><child><name>n</name></child></root>""" } });
-        Assert.Equal(new Dictionary<string, object> { { "xml", data!["xml"] }, { "root.id", "1" }, { "root.item[0]", "a" }, { "root.item[1]", "b" }, { "root.child.name", "n" } }, data);
+        var data = host.Run(new XMLParseProcessingUnitConfig("xml", "xml"), new() { { "xml", """<root id="1"><item>a</item><item>b</item><child><name>n</name></child><empty/><!--note--></root>""" } });
+        Assert.Equal(new Dictionary<string, object> { { "xml", data!["xml"] }, { "root.id", "1" }, { "root.item[0]", "a" }, { "root.item[1]", "b" }, { "root.child.name", "n" }, { "root.empty", "" }, { "root.#comment", "note" } }, data);
     }
 
     [Fact]
@@ -155,13 +155,22 @@ public class UnitTests
         Assert.False(TestHost.Handle(new SIOTExtractionDataProcessingUnit(config, host.Device), new()).IsBreak);
     }
 
+    private sealed class OfflineWriter : IVariableTypeDeterminer
+    {
+        public Task<OperateResult<Dictionary<string, DataQuality>>> WriteVariableAsync(Dictionary<string, object> values, CancellationToken cancellationToken, string? source, string? userName) =>
+            Task.FromException<OperateResult<Dictionary<string, DataQuality>>>(new IOException("offline"));
+    }
+
     [Fact]
     public void WriteSendsMappedValuesAndLeavesRefusedOnesOut()
     {
         using var host = new TestHost("A");
-        var data = host.Run(new SIOTWriteDataProcessingUnitConfig("write", new() { { "A", "v" }, { "Missing", "v" } }), new() { { "v", 5 } });
+        var config = new SIOTWriteDataProcessingUnitConfig("write", new() { { "A", "v" }, { "Missing", "v" } });
+        var data = host.Run(config, new() { { "v", 5 } });
         Assert.Equal(5, host.Device.GetEntity("A")?.Value);
         Assert.Equal(new Dictionary<string, object> { { "A", 5 } }, data?["WrittenResultMapDataKey"]);
+        var offline = new SIOTWriteDataProcessingUnit(config, new OfflineWriter(), NullLogger<SIOTWriteDataProcessingUnit>.Instance);
+        Assert.Equal(new Dictionary<string, object>(), TestHost.Handle(offline, new() { { "v", 5 } }).Payload?.Data["WrittenResultMapDataKey"]);
     }
 
     [Fact]

@@ -22,20 +22,26 @@ namespace TALDAREN.Framework.DataPipline.Services
 
         public Dictionary<string, object> GetValue(string key)
         {
-            if (_dataMap.TryGetValue(key, out var value))
+            lock (this)
             {
-                return value;
+                if (_dataMap.TryGetValue(key, out var value))
+                {
+                    return value;
+                }
+                return new Dictionary<string, object>();
             }
-            return new Dictionary<string, object>();
         }
 
         public object GetLocker(string key)
         {
-            if (_lockerMap.TryGetValue(key, out var value))
+            lock (this)
             {
-                return value;
+                if (_lockerMap.TryGetValue(key, out var value))
+                {
+                    return value;
+                }
+                throw new KeyNotFoundException(key);
             }
-            throw new KeyNotFoundException(key);
         }
 
         public void ApplicationCahceKey(string key)

@@ -124,7 +124,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                 var arg2 = match.Groups[2].Value;  // 初始值参数
 
                 // 构造替换后的表达式
-                return $"{arg1} - PRE_{arg1} >= 0 ? {arg1} - PRE_{arg1} : ({arg1} - PRE_{arg1})+ {arg2}";
+                return $"({arg1} - PRE_{arg1} >= 0 ? {arg1} - PRE_{arg1} : ({arg1} - PRE_{arg1})+ {arg2})";
             });
         }
 

@@ -10,11 +10,16 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
     /// </summary>
     public class EnvironmentUnit : DataProcessingUnitBase<EnvironmentUnitConfig>
     {
+        private static readonly object _idLocker = new object();
+        private static long _lastId;
+
         protected override void Process(List<DataMessage> messages)
         {
 
             messages.ForEach(p =>
             {
+                long id;
+                lock (_idLocker) id = _lastId = Math.Max(System.DateTime.Now.Ticks, _lastId + 1);
 
                 p.UpdateProcessFlowInfo(this, new ProcessFlowPayload()
                 {
@@ -24,7 +29,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                             "记录时间", p.CreateTime
                         },
                         {
-                            "_id", System.DateTime.Now.Ticks
+                            "_id", id
                         }
                     }
                 });

@@ -87,8 +87,8 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
         private string ReplaceExpression_TrueFalse(string expression)
         {
-            expression = expression.Replace("true", "1");
-            expression = expression.Replace("false", "0");
+            expression = System.Text.RegularExpressions.Regex.Replace(expression, @"\btrue\b", "1");
+            expression = System.Text.RegularExpressions.Regex.Replace(expression, @"\bfalse\b", "0");
             return expression;
         }
     }

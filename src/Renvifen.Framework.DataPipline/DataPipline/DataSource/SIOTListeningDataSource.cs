@@ -376,7 +376,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
     {
         var message = new DataMessage(Config);
         message.AddProcessFlowInfo(this);
-        if (!Config.IsFillMetadataVariableValue)
+        if (Config.IsFillMetadataVariableValue)
         {
             var data = Config.MetadataInfo.MetadataFieldInfos.ToDictionary(
                                                                    p => p.Name,

@@ -89,6 +89,11 @@ public class SIOTWriteDataProcessingUnit : DataProcessingUnitBase<SIOTWriteDataP
                 }
 
             }
+            else
+            {
+                _logger.LogError(t.Exception, "批量写变量失败：" + string.Join(',', writeRequest.Keys));
+                writeRequest.Clear();
+            }
         }).Wait();
 
         return writeRequest;
