@@ -16,7 +16,15 @@ namespace TALDAREN.Framework.DataPipline.Builder
         {
             var dataPipelineScope = _rootScope.BeginLifetimeScope();
 
-            return new DataPipeline(builder.Build(dataPipelineScope), dataPipelineScope);
+            try
+            {
+                return new DataPipeline(builder.Build(dataPipelineScope), dataPipelineScope);
+            }
+            catch
+            {
+                dataPipelineScope.Dispose();
+                throw;
+            }
         }
     }
 }

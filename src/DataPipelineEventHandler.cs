@@ -47,13 +47,16 @@ public class DataPipelineEventHandler : IIntegrationEventHandlerSync<DataPipelin
             return;
         }
 
-        try
-        {
-            handlers.ForEach(p => p(@event));
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, ex.Message);
-        }
+        handlers.ForEach(p =>
+                         {
+                             try
+                             {
+                                 p(@event);
+                             }
+                             catch (Exception ex)
+                             {
+                                 _logger.LogWarning(ex, ex.Message);
+                             }
+                         });
     }
 }

@@ -30,7 +30,7 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
 
         protected override void Process(List<DataMessage> messages)
         {
-            ThreadPoolFunc(messages);
+            _threadPool.QueueUserWorkItem(messages);
         }
 
         public override void Configure(List<IDataPipelineParts> parentPipeline)
@@ -57,17 +57,19 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
         {
             _logger.LogTrace("OnRecv " + @event.Topic);
             var messages = @event.DataMessages;
-            Handle(messages);
+            Process(messages);
         }
 
         private void ThreadPoolFunc(List<DataMessage> messages)
         {
+            messages.ForEach(p => p.AddProcessFlowInfo(this));
             _inner.Handle(messages);
-            if (messages.Where(p => p.ProcessFlowInfos.All(a => !a.IsBreak && !a.IsError)).ToList().Any())
+            var filteredReuslt = messages.Where(p => p.ProcessFlowInfos.All(a => !a.IsBreak && !a.IsError)).ToList();
+            if (filteredReuslt.Any())
             {
                 if (Config.MetadataBasicInfo != null)
                     _pubSubClient.Publish(
-                        new DataPipelineEvent(_pubSubClient.GetTableCompleteTopic(Config.MetadataBasicInfo?.ID), messages));
+                        new DataPipelineEvent(_pubSubClient.GetTableCompleteTopic(Config.MetadataBasicInfo?.ID), filteredReuslt));
             }
         }
 

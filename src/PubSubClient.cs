@@ -99,7 +99,7 @@ public class PubSubClient : ISubscriptionClient, IPublicationClient
     /// </summary>
     /// <param name="message"></param>
     /// <returns></returns>
-    public string GetDataFlowOutputTopic(DataMessage message) => $"DataFlow#{string.Join('_', message.ProcessFlowInfos?.Where(p => !p.IsBreak && !p.IsError).OrderBy(p => p.StepIndex).Select(p => $"[{p.NodeType}:{p.NodeID}]").ToList())}";
+    public string GetDataFlowOutputTopic(DataMessage message) => $"DataFlow#{string.Join('_', message.ProcessFlowInfos?.Where(p => !p.IsBreak && !p.IsError).OrderBy(p => p.StepIndex).Select(p => $"[{p.NodeType}:{p.NodeID}]").ToList() ?? new List<string>())}";
 
     /// <summary>
     /// 获取数据处理单元输入主题

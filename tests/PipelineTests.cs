@@ -5,6 +5,7 @@ using TALDAREN.Framework.DataPipline.DataSourceImpl;
 using TALDAREN.Framework.DataPipline.Models;
 using TALDAREN.Framework.DataPipline.Models.Metadata;
 using TALDAREN.Framework.DataPipline.Services;
+using static TALDAREN.Framework.DataPipline.Tests.TestHost;
 
 namespace TALDAREN.Framework.DataPipline.Tests;
 
@@ -51,16 +52,20 @@ public class PipelineTests
         Assert.Empty(service.DataPipeline);
     }
 
+    private static SIOTListeningDataSourceConfig ListenToX(string id, SIOTMetadataInfo metadata) => new(id, metadata, "", ConditionDetail.Unknow, null, TimeUnit.Unknow, true, true);
+
     [Fact]
-    public void UnitsThatBreakOrFailKeepMessagesFromLaterParts()
+    public void PartsThatBreakOrFailKeepMessagesFromLaterParts()
     {
         using var host = new TestHost("x");
         var inbox = host.Listen("TableComplete#judged");
         var metadata = new SIOTMetadataInfo { ID = "judged", MetadataFieldInfos = new() { new() { Name = "x", VariableName = "x" } } };
-        host.Start(host.Source(new SIOTListeningDataSourceConfig("listen", metadata, "", ConditionDetail.Unknow, null, TimeUnit.Unknow, true, true))
+        host.Start(host.Source(ListenToX("listen", metadata))
             .AddProcessingUnit().WithConfig(new LogicalJudgmentUnitConifg("judge", "10 / x > 1"))
             .AddProcessingUnit().WithConfig(new DemoUnitConfig("after", new() { { "after", true } }))
             .ToPool().WithConfig(new DemoDataPoolConfig("pool", metadata)));
+        var pooled = host.Listen("TableComplete#pooled");
+        host.Start(host.Source(ListenToX("listen-pooled", metadata)).ToPool().WithConfig(new HostPoolConfig("host-pool", "pooled")), id: "pooled");
 
         host.Write("x", 0m);
         host.Write("x", 20m);
@@ -69,6 +74,7 @@ public class PipelineTests
         var data = inbox.Next();
         Assert.Equal(1m, data?["x"]);
         Assert.Equal(true, data?["after"]);
+        Assert.Equal(20m, pooled.Next()?["x"]);
     }
 
     [Fact]
@@ -76,6 +82,9 @@ public class PipelineTests
     {
         using var host = new TestHost();
         var received = new List<string>();
+        var once = host.Get<PubSubClient>();
+        once.Init("once");
+        once.AddSubscriptionTopic("loop", e => once.RemoveSubscriptionTopic("loop"));
         var subscriber = host.Get<PubSubClient>();
         subscriber.Init("subscriber");
         subscriber.AddSubscriptionTopic("loop", e => received.Add(e.Topic));
@@ -86,6 +95,7 @@ public class PipelineTests
         Assert.Empty(received);
         other.Publish(new DataPipelineEvent("loop", new()));
         Assert.Single(received);
+        Assert.Equal("DataFlow#", other.GetDataFlowOutputTopic(new DataMessage()));
     }
 
     [Fact]
@@ -102,6 +112,25 @@ public class PipelineTests
         Assert.Equal(new[] { "source", "unit", "pool" }, info.Select(p => p.PartsID));
         Assert.Equal(new object[] { source, unit, pool }, info.Select(p => p.Conifg));
         Assert.All(info, p => Assert.True(p.IsQueuecaCheable && p.QueueLength == 0));
+
+        using var laggingHost = new TestHost("x");
+        var inbox = laggingHost.Listen("TableComplete#lagging");
+        var lagging = new DiscardingHostPoolConfig("lagging-pool", "lagging");
+        lagging.Gate.Reset();
+        var metadata = new SIOTMetadataInfo { ID = "lagging", MetadataFieldInfos = new() { new() { Name = "x", VariableName = "x" } } };
+        var running = laggingHost.Start(laggingHost.Source(ListenToX("lagging-source", metadata)).ToPool().WithConfig(lagging));
+        var queued = laggingHost.Listen("DataFlow#[DataSource:lagging-source]"); // 在数据池之后收到，即数据池已入队
+        laggingHost.Write("x", 5m);
+        Assert.NotNull(queued.NextMessage());
+        Assert.True(SpinWait.SpinUntil(() => running.CurrentDebugInfo().Last().QueueLength == 0, TimeSpan.FromSeconds(5)));
+        foreach (var x in new[] { 6m, 7m, 8m })
+        {
+            laggingHost.Write("x", x);
+            Assert.NotNull(queued.NextMessage());
+        }
+        Assert.Equal(1, running.CurrentDebugInfo().Last().QueueLength);
+        lagging.Gate.Set();
+        Assert.Equal(new object?[] { 5m, 8m, null }, new[] { inbox.Next(), inbox.Next(), inbox.Next(1) }.Select(p => p?["x"]));
     }
 
     [Fact]

@@ -41,6 +41,7 @@ public sealed class TestHost : IDisposable
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddDataPipline();
+        services.AddTransient<HostPool>();
         services.AddSingleton<IEventBus, InMemoryEventBus>();
         services.AddSingleton<IVariableDataCache>(Device);
         services.AddSingleton<IVariableQueryService>(Device);
@@ -133,6 +134,52 @@ public sealed class TestHost : IDisposable
         /// </summary>
         public Dictionary<string, object>? Next(double seconds = 5) => NextMessage(seconds)?.GetFlowDynamicParamMap();
     }
+
+    /// <summary>
+    /// 宿主自己的数据池：Gate 放行后处理，x 为 0 时失败
+    /// </summary>
+    public sealed class HostPool(HostPoolConfig config) : DataPoolBase<HostPoolConfig>(config)
+    {
+        protected override void Process(List<DataMessage> messages)
+        {
+            Config.Gate.Wait();
+            if (messages.Any(p => 0m.Equals(p.GetFlowDynamicParamMap()["x"])))
+            {
+                throw new InvalidOperationException("x = 0");
+            }
+        }
+
+        public override void Configure(List<IDataPipelineParts> parentPipeline)
+        {
+        }
+    }
+
+    /// <summary>
+    /// 宿主数据池的配置
+    /// </summary>
+    public class HostPoolConfig(string id, string table) : IDataPoolConfig
+    {
+        public ManualResetEventSlim Gate { get; } = new(true);
+
+        public string ID { get; set; } = id;
+
+        public string Type => "Host";
+
+        public Type HandlerType => typeof(HostPool);
+
+        public string GroupName { get; set; } = "";
+
+        public MetadataBasicInfo MetadataBasicInfo { get; set; } = new() { ID = table };
+
+        public void Check()
+        {
+        }
+    }
+
+    /// <summary>
+    /// 允许丢弃过期数据的宿主数据池配置
+    /// </summary>
+    public sealed class DiscardingHostPoolConfig(string id, string table) : HostPoolConfig(id, table), IAllowDiscard;
 
     private sealed class CaptureProvider : ILoggerProvider
     {

@@ -41,7 +41,9 @@ public class UnitTests
     {
         var cache = new DynamicExpressResultLastValueShareCache();
         var previous = Started(new LogicalJudgmentUnit(new LogicalJudgmentUnitConifg("previous", "x > PREVALUE(x)"), cache));
-        Assert.True(TestHost.Handle(previous, new() { { "x", 1 } }).IsError);
+        var failed = TestHost.Handle(previous, new() { { "x", 1 } });
+        Assert.True(failed.IsError);
+        Assert.Equal(("previous", 1), (failed.NodeID, failed.StepIndex));
         var rise = TestHost.Handle(previous, new() { { "x", 3 } });
         Assert.False(rise.IsBreak || rise.IsError);
         Assert.True(TestHost.Handle(previous, new() { { "x", 2 } }).IsBreak);

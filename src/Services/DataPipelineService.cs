@@ -50,12 +50,18 @@ public class DataPipelineService
 
     public void ReleasePipeline(string dataPipelineType)
     {
-        _dicDataPipeline.Keys.Where(p => p.StartsWith(WarpDataPipelineKey(dataPipelineType, string.Empty))).ToList().ForEach(ReleasePipelineInner);
+        lock (_locker)
+        {
+            _dicDataPipeline.Keys.Where(p => p.StartsWith(WarpDataPipelineKey(dataPipelineType, string.Empty))).ToList().ForEach(ReleasePipelineInner);
+        }
     }
 
     public void ReleaseAllPipeline()
     {
-        _dicDataPipeline.Keys.ToList().ForEach(ReleasePipelineInner);
+        lock (_locker)
+        {
+            _dicDataPipeline.Keys.ToList().ForEach(ReleasePipelineInner);
+        }
     }
 
     private void ReleasePipelineInner(string dicKey)

@@ -18,7 +18,10 @@ public class DataPipelineTopicService
                                      },
                                      (b, handlers) =>
                                      {
-                                         handlers.Add(handler);
+                                         lock (handlers)
+                                         {
+                                             handlers.Add(handler);
+                                         }
                                          return handlers;
                                      });
     }
@@ -27,9 +30,12 @@ public class DataPipelineTopicService
     {
         if (_topicHandlerMap.TryGetValue(topic, out var handlers))
         {
-            if (null != handlers && handlers.Contains(handler))
+            lock (handlers)
             {
-                handlers.Remove(handler);
+                if (null != handlers && handlers.Contains(handler))
+                {
+                    handlers.Remove(handler);
+                }
             }
         }
     }
@@ -43,7 +49,10 @@ public class DataPipelineTopicService
     {
         if (_topicHandlerMap.TryGetValue(topic, out var handlers))
         {
-            return handlers?.Contains(handler) == true;
+            lock (handlers)
+            {
+                return handlers?.Contains(handler) == true;
+            }
         }
 
         return false;
@@ -53,7 +62,10 @@ public class DataPipelineTopicService
     {
         if (_topicHandlerMap.TryGetValue(topic, out var handlers))
         {
-            return handlers;
+            lock (handlers)
+            {
+                return handlers.ToList(); // 返回副本，处理期间增删订阅不影响本次遍历
+            }
         }
 
         return null;

@@ -84,12 +84,9 @@ namespace TALDAREN.Framework.DataPipline.Models
         {
             if (_processFlowInfos.ContainsKey(processingUnit.ID))
             {
-                _processFlowInfos[processingUnit.ID] = new ProcessFlowInfo
-                {
-                    CompleteTime = DateTime.Now,
-                    IsError = true,
-                    ErrorInfo = errorInfo,
-                };
+                _processFlowInfos[processingUnit.ID].CompleteTime = DateTime.Now;
+                _processFlowInfos[processingUnit.ID].IsError = true;
+                _processFlowInfos[processingUnit.ID].ErrorInfo = errorInfo;
             }
         }
 

@@ -37,7 +37,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
         protected override void Process(List<DataMessage> messages)
         {
-            ThreadPoolFunc(messages);
+            _threadPool.QueueUserWorkItem(messages);
         }
 
         public override void Configure(List<IDataPipelineParts> parentPipeline)
