@@ -70,7 +70,7 @@ public class FormulaTests
     public void TextFunctions()
     {
         Assert.Equal(("ab", "bcd", "ef"), (Methods.LEFT("abcdef", 2), Methods.MID("abcdef", 2, 3), Methods.RIGHT("abcdef", 2)));
-        Assert.Equal(("ab", "ab"), (Methods.LEFT("ab", 5), Methods.RIGHT("ab", 5)));
+        Assert.Equal(("ab", "b", "ab"), (Methods.LEFT("ab", 5), Methods.MID("ab", 2, 5), Methods.RIGHT("ab", 5)));
         Assert.Equal("axef", Methods.REPLACE("abcdef", 2, 3, "x"));
         Assert.Equal(("1.50", "2024-03-15", "2024"), (Methods.TEXT(1.5m, "0.00"), Methods.TEXT(new DateTime(2024, 3, 15), "yyyy-MM-dd"), Methods.TEXT("2024-03-15", "yyyy")));
         Assert.Equal(("A", "é"), (Methods.CHAR(65), Methods.CHAR(233)));

@@ -502,7 +502,7 @@ public class ProcessingMethods
     {
         string value = ChangeType<string>(input);
         int startIndex2 = ChangeType<int>(startIndex) - 1;
-        int length2 = ChangeType<int>(length);
+        int length2 = Math.Min(ChangeType<int>(length), value.Length - startIndex2);
         return value.Substring(startIndex2, length2);
     }
 
