@@ -17,7 +17,7 @@ namespace TALDAREN.Framework.DataPipline
         /// <summary>
         /// 订阅组名字
         /// </summary>
-        string GropuName { get; }
+        string GroupName { get; }
         /// <summary>
         /// 获取监听的Topic
         /// </summary>

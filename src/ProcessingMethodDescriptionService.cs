@@ -23,9 +23,9 @@ public class ProcessingMethodDescriptionService
                                                           fs.CopyTo(ms);
                                                           ms.Seek(0, SeekOrigin.Begin);
 
-                                                          var desp = MiniExcel.Query<MethodDescription>(ms).Where(p => p.IsDisable == "FALSE").ToList();
-                                                          desp.ForEach(p => { p.IncompatibleTags = p.IncompatibleTagsString == null ? new List<string>() : p.IncompatibleTagsString.Split('\n').ToList(); });
-                                                          return desp;
+                                                          var descriptions = MiniExcel.Query<MethodDescription>(ms).Where(p => p.IsDisable == "FALSE").ToList();
+                                                          descriptions.ForEach(p => { p.IncompatibleTags = p.IncompatibleTagsString == null ? new List<string>() : p.IncompatibleTagsString.Split('\n').ToList(); });
+                                                          return descriptions;
                                                       });
     }
 

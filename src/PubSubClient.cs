@@ -25,7 +25,7 @@ public class PubSubClient : ISubscriptionClient, IPublicationClient
     /// <summary>
     /// 组名
     /// </summary>
-    public string GropuName { get; private set; }
+    public string GroupName { get; private set; }
 
     /// <summary>
     /// topic
@@ -40,12 +40,12 @@ public class PubSubClient : ISubscriptionClient, IPublicationClient
     /// 初始化
     /// </summary>
     /// <param name="name"></param>
-    /// <param name="gropuName"></param>
-    public void Init(string name, string gropuName = "")
+    /// <param name="groupName"></param>
+    public void Init(string name, string groupName = "")
     {
         SubscriberName = name ?? throw new ArgumentNullException(nameof(name));
         PublisherName  = name;
-        GropuName      = gropuName;
+        GroupName      = groupName;
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ namespace TALDAREN.Framework.DataPipline.Abstractions
 
         public void Handle(List<DataMessage> messages)
         {
-            var satifyDataMessages = messages.ToList();
+            var satisfyDataMessages = messages.ToList();
 
             try
             {
@@ -51,7 +51,7 @@ namespace TALDAREN.Framework.DataPipline.Abstractions
             }
             catch (Exception ex)
             {
-               satifyDataMessages.ForEach(p =>
+               satisfyDataMessages.ForEach(p =>
                 {
                     p.UpdateProcessFlowInfo(this, ex);
                 });
@@ -60,10 +60,10 @@ namespace TALDAREN.Framework.DataPipline.Abstractions
             }
             finally
             {
-                if (satifyDataMessages.SelectMany(p => p.ProcessFlowInfos).Any(p => p.IsError))
-                    _logger.LogError("【" + ID + "】Invoked," + JsonHelper.ToJsonString(satifyDataMessages));
+                if (satisfyDataMessages.SelectMany(p => p.ProcessFlowInfos).Any(p => p.IsError))
+                    _logger.LogError("【" + ID + "】Invoked," + JsonHelper.ToJsonString(satisfyDataMessages));
                 else if (_logger.IsEnabled(LogLevel.Trace))
-                    _logger.LogTrace("【" + ID + "】Invoked," + JsonHelper.ToJsonString(satifyDataMessages));
+                    _logger.LogTrace("【" + ID + "】Invoked," + JsonHelper.ToJsonString(satisfyDataMessages));
             }
         }
 

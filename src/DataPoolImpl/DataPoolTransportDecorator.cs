@@ -18,7 +18,7 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
         private PubSubClient _pubSubClient;
         private readonly ILogger _logger;
         private readonly LimitQueueThreadPool<List<DataMessage>> _threadPool;
-        private string _inputTopioc;
+        private string _inputTopic;
 
         public IDataPipelineParts<IDataPipelinePartsConfig> Inner => _inner as IDataPipelineParts<IDataPipelinePartsConfig>;
 
@@ -35,7 +35,7 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
 
         public override void Configure(List<IDataPipelineParts> parentPipeline)
         {
-            _inputTopioc = _pubSubClient.GetDataFlowInputTopic(parentPipeline);
+            _inputTopic = _pubSubClient.GetDataFlowInputTopic(parentPipeline);
             _inner.Configure(parentPipeline);
         }
 
@@ -64,12 +64,12 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
         {
             messages.ForEach(p => p.AddProcessFlowInfo(this));
             _inner.Handle(messages);
-            var filteredReuslt = messages.Where(p => p.ProcessFlowInfos.All(a => !a.IsBreak && !a.IsError)).ToList();
-            if (filteredReuslt.Any())
+            var filteredResult = messages.Where(p => p.ProcessFlowInfos.All(a => !a.IsBreak && !a.IsError)).ToList();
+            if (filteredResult.Any())
             {
                 if (Config.MetadataBasicInfo != null)
                     _pubSubClient.Publish(
-                        new DataPipelineEvent(_pubSubClient.GetTableCompleteTopic(Config.MetadataBasicInfo?.ID), filteredReuslt));
+                        new DataPipelineEvent(_pubSubClient.GetTableCompleteTopic(Config.MetadataBasicInfo?.ID), filteredResult));
             }
         }
 
@@ -78,7 +78,7 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
         /// </summary>
         public void Start()
         {
-            _pubSubClient.AddSubscriptionTopic(_inputTopioc, OnRecv);
+            _pubSubClient.AddSubscriptionTopic(_inputTopic, OnRecv);
 
             var control = _inner as IRunningControl;
             control?.Start();
@@ -89,7 +89,7 @@ namespace TALDAREN.Framework.DataPipline.DataPoolImpl
         /// </summary>
         public void Stop()
         {
-            _pubSubClient.RemoveSubscriptionTopic(_inputTopioc);
+            _pubSubClient.RemoveSubscriptionTopic(_inputTopic);
             _threadPool.Dispose();
 
             var control = _inner as IRunningControl;

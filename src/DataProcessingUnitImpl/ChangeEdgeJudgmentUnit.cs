@@ -57,11 +57,11 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                     flag = _lastState != curState && !curState; break;
             }
             var isBreak = !Config.IsCalculationOnly && !flag;
-            var dat = new ProcessFlowPayload
+            var payload = new ProcessFlowPayload
             {
                 Data = new Dictionary<string, object> { { "ChangeEdgeJudgmentResult", flag } }
             };
-            message.UpdateProcessFlowInfo(this, dat, isBreak);
+            message.UpdateProcessFlowInfo(this, payload, isBreak);
             _lastState = curState;
         }
     }

@@ -18,7 +18,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
         private readonly PubSubClient _pubSubClient;
         private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private readonly LimitQueueThreadPool<List<DataMessage>> _threadPool;
-        private string? _inputTopioc;
+        private string? _inputTopic;
 
         public IDataPipelineParts<IDataPipelinePartsConfig>? Inner => _inner as IDataPipelineParts<IDataPipelinePartsConfig>;
         
@@ -42,7 +42,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
         public override void Configure(List<IDataPipelineParts> parentPipeline)
         {
-            _inputTopioc = _pubSubClient.GetDataFlowInputTopic(parentPipeline);
+            _inputTopic = _pubSubClient.GetDataFlowInputTopic(parentPipeline);
             this._inner.Configure(parentPipeline);
         }
 
@@ -52,8 +52,8 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
             this._pubSubClient = pubSubClient;
             this._pubSubClient.Init($"{inner.NodeType}:{inner.ID}", inner.Config.GroupName);
             this._logger = WELDEREX.Threading.ApplicationLogging.CreateLogger(this.GetType().FullName);
-            var maxParalle = typeof(IAllowDiscard).IsAssignableFrom(inner.Config.GetType()) ? 1 : 5000;
-            this._threadPool = new LimitQueueThreadPool<List<DataMessage>>(maxParalle, ThreadPoolFunc);
+            var limit = typeof(IAllowDiscard).IsAssignableFrom(inner.Config.GetType()) ? 1 : 5000;
+            this._threadPool = new LimitQueueThreadPool<List<DataMessage>>(limit, ThreadPoolFunc);
         }
 
         private void OnRecv(DataPipelineEvent? @event)
@@ -68,24 +68,24 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
             messages.ForEach(p => p.AddProcessFlowInfo(this));
             this._inner.Handle(messages);
 
-            var filteredReuslt = messages.Where(p => p.ProcessFlowInfos.All(a => !a.IsBreak && !a.IsError)).ToList();
-            if (filteredReuslt.Any())
+            var filteredResult = messages.Where(p => p.ProcessFlowInfos.All(a => !a.IsBreak && !a.IsError)).ToList();
+            if (filteredResult.Any())
             {
-                var output = _pubSubClient.GetDataFlowOutputTopic(filteredReuslt.First());
-                _pubSubClient.Publish(new DataPipelineEvent(output, filteredReuslt));
+                var output = _pubSubClient.GetDataFlowOutputTopic(filteredResult.First());
+                _pubSubClient.Publish(new DataPipelineEvent(output, filteredResult));
             }
         }
 
         public void Start()
         {
-            this._pubSubClient.AddSubscriptionTopic(this._inputTopioc, OnRecv);
+            this._pubSubClient.AddSubscriptionTopic(this._inputTopic, OnRecv);
             if (this._inner is IRunningControl r)
                 r.Start();
         }
 
         public void Stop()
         {
-            this._pubSubClient.RemoveSubscriptionTopic(this._inputTopioc);
+            this._pubSubClient.RemoveSubscriptionTopic(this._inputTopic);
             this._threadPool.Dispose();
             if (this._inner is IRunningControl r)
                 r.Stop();

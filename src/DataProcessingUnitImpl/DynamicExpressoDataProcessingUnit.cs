@@ -140,12 +140,12 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
         public void Start()
         {
-            _shareCache.ApplicationCahceKey(Config.LastValueShareKey);
+            _shareCache.ApplyCacheKey(Config.LastValueShareKey);
         }
 
         public void Stop()
         {
-            _shareCache.ReleaseCahceKey(Config.LastValueShareKey);
+            _shareCache.ReleaseCacheKey(Config.LastValueShareKey);
         }
     }
 }

@@ -30,10 +30,10 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                 var jsonValue = string.Empty;
                 try
                 {
-                    if (p.GetFlowDynamicParamMap().TryGetValue(this.Config.InputDataKey, out var value) && value is string _jsonValue)
+                    if (p.GetFlowDynamicParamMap().TryGetValue(this.Config.InputDataKey, out var value) && value is string json)
                     {
-                        jsonValue = _jsonValue;
-                        var map = ParseJsonToPathValueDictionary(_jsonValue);
+                        jsonValue = json;
+                        var map = ParseJsonToPathValueDictionary(json);
                         p.UpdateProcessFlowInfo(this, new ProcessFlowPayload() { Data = map });
                     }
                     else

@@ -23,9 +23,9 @@ public class ProcessingMethods
         return (T)Convert.ChangeType(input, typeof(T));
     }
 
-    private ValueType[] GetTypeValue<ValueType>(object[] values)
+    private T[] GetTypeValue<T>(object[] values)
     {
-        return values.Where(x => x != null && x is ValueType).Select(x => (ValueType)x).ToArray();
+        return values.Where(x => x != null && x is T).Select(x => (T)x).ToArray();
     }
 
     #endregion Helpers
@@ -194,14 +194,14 @@ public class ProcessingMethods
     /// <returns></returns>
     public int WEEKDAY(object a, object returnType)
     {
-        var td = ChangeType<int>(returnType);
+        var returnTypeValue = ChangeType<int>(returnType);
         int dayOfWeek = (int)ToDateTime(a).DayOfWeek;
 
-        if (td == 1)
+        if (returnTypeValue == 1)
         {
             return dayOfWeek + 1;
         }
-        else if (td == 2)
+        else if (returnTypeValue == 2)
         {
             var x = dayOfWeek;
             if (x == 0)
@@ -210,7 +210,7 @@ public class ProcessingMethods
             }
             return x;
         }
-        else if (td == 3)
+        else if (returnTypeValue == 3)
         {
             var x = dayOfWeek - 1;
             if (x == -1)
@@ -219,9 +219,9 @@ public class ProcessingMethods
             }
             return x;
         }
-        else if (td >= 11 && td <= 17)
+        else if (returnTypeValue >= 11 && returnTypeValue <= 17)
         {
-            var x = td - 11;
+            var x = returnTypeValue - 11;
 
             var xx = dayOfWeek - x;
             if (xx <= 0)
@@ -232,7 +232,7 @@ public class ProcessingMethods
         }
         else
         {
-            throw new NotSupportedException(td.ToString());
+            throw new NotSupportedException(returnTypeValue.ToString());
         }
     }
 
@@ -244,9 +244,9 @@ public class ProcessingMethods
     /// <returns></returns>
     public int WEEKNUM(object a, object offset)
     {
-        var ofset = ChangeType<int>(offset);
+        var offsetValue = ChangeType<int>(offset);
         var dateTime = ToDateTime(a);
-        return CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dateTime, CalendarWeekRule.FirstDay, (DayOfWeek)(ofset - 1));
+        return CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dateTime, CalendarWeekRule.FirstDay, (DayOfWeek)(offsetValue - 1));
     }
 
     /// <summary>
@@ -402,11 +402,11 @@ public class ProcessingMethods
 
     public decimal SUM(params object[] values)
     {
-        var doubleValues = GetTypeValue<decimal>(values);
+        var decimalValues = GetTypeValue<decimal>(values);
         decimal sum = 0;
-        foreach (var dV in doubleValues)
+        foreach (var value in decimalValues)
         {
-            sum += dV;
+            sum += value;
         }
 
         return sum;

@@ -50,9 +50,9 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
                 _interpreter.SetVariable(name, (DateTime)value);
                 return;
             }
-            if (decimal.TryParse((value != null) ? value.ToString() : null, NumberStyles.Float, CultureInfo.CurrentCulture, out var D))
+            if (decimal.TryParse((value != null) ? value.ToString() : null, NumberStyles.Float, CultureInfo.CurrentCulture, out var number))
             {
-                _interpreter.SetVariable(name, D);
+                _interpreter.SetVariable(name, number);
                 return;
             }
             _interpreter.SetVariable(name, value);

@@ -20,7 +20,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
 {
     public string[] ListenTags { get; private set; }
 
-    public string[] ExpressionnTags { get; private set; }
+    public string[] ExpressionTags { get; private set; }
 
     public bool? LastExpressionResult { get; private set; }
 
@@ -57,7 +57,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
 
         _frequencySeconds = TimeUnitEX.ToSeconds(Config.FrequencyUnit, Config.FrequencyValue);
         ListenTags = Array.Empty<string>();
-        ExpressionnTags = Array.Empty<string>();
+        ExpressionTags = Array.Empty<string>();
     }
 
     #endregion Initialization
@@ -72,20 +72,20 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
         if (this.Config.ListenTags != null)
         {
             this.ListenTags = this.Config.ListenTags.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
-            this.ExpressionnTags = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression).Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
+            this.ExpressionTags = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression).Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
         }
         else if (this.Config.IsListenToTableVariable)
         {
             IEnumerable<string> listenVariables = this.Config.MetadataInfo.MetadataFieldInfos.Select(p => p.VariableName);
             this.ListenTags = listenVariables.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
-            var expressiontags = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression);
-            this.ExpressionnTags = expressiontags.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
+            var expressionTags = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression);
+            this.ExpressionTags = expressionTags.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
         }
         else
         {
             var origin = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression);
             this.ListenTags = origin.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
-            this.ExpressionnTags = origin.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
+            this.ExpressionTags = origin.Where(x => this._variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
         }
         if (this.ListenTags.Length > 0)
         {
@@ -312,19 +312,19 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
     private void CalculationConditionResult()
     {
         bool current = false;
-        bool? revert = null;
+        bool? result = null;
         if (this.Config.IsListenToTableVariable)
         {
             if (this.Config.HasExpression)
             {
                 // 计算有值
-                this.ExpressionnTags.ToList().ForEach(
+                this.ExpressionTags.ToList().ForEach(
                     x => this.SetExpressionVariable(x, this.GetTagValue(x))
                     );
                 // 执行计算
-                revert = this.ExecuteExpression(this.Config.Expression);
+                result = this.ExecuteExpression(this.Config.Expression);
                 // 无值情况会导致报错
-                current = revert != null && (bool)revert;
+                current = result != null && (bool)result;
             }
             else
             {
@@ -334,12 +334,12 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
         else
         {
             // 计算有值
-            this.ExpressionnTags.ToList().ForEach(
+            this.ExpressionTags.ToList().ForEach(
                 x => this.SetExpressionVariable(x, this.GetTagValue(x))
                 );
             // 执行计算
-            revert = this.ExecuteExpression(this.Config.Expression);
-            if (revert != null)
+            result = this.ExecuteExpression(this.Config.Expression);
+            if (result != null)
             {
                 if (this.LastExpressionResult != null)
                 {
@@ -347,15 +347,15 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
                     current = this.Config.ConditionDetail switch
                     {
                         ConditionDetail.Unknow => false,
-                        ConditionDetail.变真 => this.LastExpressionResult != true && revert == true,
-                        ConditionDetail.变假 => this.LastExpressionResult != false && revert == false,
-                        ConditionDetail.变化 => this.LastExpressionResult != revert,
+                        ConditionDetail.变真 => this.LastExpressionResult != true && result == true,
+                        ConditionDetail.变假 => this.LastExpressionResult != false && result == false,
+                        ConditionDetail.变化 => this.LastExpressionResult != result,
                         _ => throw new NotImplementedException(),
                     };
                 }
             }
         }
-        this.LastExpressionResult = revert;
+        this.LastExpressionResult = result;
         this.LastConditionResult = current;
     }
 

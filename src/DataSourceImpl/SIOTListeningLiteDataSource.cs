@@ -38,7 +38,7 @@ public class SIOTListeningLiteDataSource : DynamicExpressoDataSource<SIOTListeni
 
     #endregion Initialization
 
-    #region Disabled
+    #region Listening
 
     /// <summary>
     /// 监听
@@ -63,7 +63,7 @@ public class SIOTListeningLiteDataSource : DynamicExpressoDataSource<SIOTListeni
         }
     }
 
-    #endregion Disabled
+    #endregion Listening
 
     private void OnTagValueChanged(object sender, TagChangedEventArgs e)
     {

@@ -23,7 +23,7 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
         private readonly IVariableDataCache _dataCache;
         private readonly IVariableQueryService _variableQueryService;
 
-        public string[] ExpressionnTags { get; private set; }
+        public string[] ExpressionTags { get; private set; }
 
         public DateTime BusinessCycleEndTime {
             get; private set;
@@ -40,7 +40,7 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
             _variableQueryService = variableQueryService ?? throw new ArgumentNullException(nameof(variableQueryService));
             _timer = new Timer(TriggerFunc);
             _logger = ApplicationLogging.CreateLogger(this.GetType().FullName);
-            this.ExpressionnTags = Array.Empty<string>();
+            this.ExpressionTags = Array.Empty<string>();
         }
 
         void TriggerFunc(object? state)
@@ -48,7 +48,7 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
             var nowDateTime = DateTime.Now;
 
             if (_exec)
-                ExcuteSource();
+                ExecuteSource();
 
             var parse = GetDueTimeAndPeriod(nowDateTime, Config.EffectiveDateTime, Config.FrequencyValue, Config.FrequencyUnit);
             if (parse is not null)
@@ -74,14 +74,14 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
             }
         }
 
-        private void ExcuteSource()
+        private void ExecuteSource()
         {
             var dataMessage = CreateDataMessage();
             if (this.Config.HasExpression)
             {
-                this.ExpressionnTags.ToList().ForEach(x => this.SetExpressionVariable(x, GetTagValue(x)));
-                var bl = this.ExecuteExpression(this.Config.Expression);
-                if (!bl.HasValue || !bl.Value) return;
+                this.ExpressionTags.ToList().ForEach(x => this.SetExpressionVariable(x, GetTagValue(x)));
+                var result = this.ExecuteExpression(this.Config.Expression);
+                if (!result.HasValue || !result.Value) return;
             }
 
             dataMessage.AddProcessFlowInfo(this);
@@ -128,7 +128,7 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
             if (Config.HasExpression)
             {
                 var tags = TriggerExpressionHelper.GetTagsFromExpression(this.Config.Expression);
-                this.ExpressionnTags = tags.Where(x => _variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
+                this.ExpressionTags = tags.Where(x => _variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
             }
 
             var parse = GetDueTimeAndPeriod(DateTime.Now, Config.EffectiveDateTime, Config.FrequencyValue, Config.FrequencyUnit);

@@ -22,7 +22,7 @@ public class DataPipelineService
     {
         lock (_locker)
         {
-            var dicKey = WarpDataPipelineKey(dataPipelineType, id);
+            var dicKey = WrapDataPipelineKey(dataPipelineType, id);
 
             if (_dicDataPipeline.TryGetValue(dicKey, out var pipe))
             {
@@ -45,14 +45,14 @@ public class DataPipelineService
 
     public void ReleasePipeline(string dataPipelineType, string id)
     {
-        ReleasePipelineInner(WarpDataPipelineKey(dataPipelineType, id));
+        ReleasePipelineInner(WrapDataPipelineKey(dataPipelineType, id));
     }
 
     public void ReleasePipeline(string dataPipelineType)
     {
         lock (_locker)
         {
-            _dicDataPipeline.Keys.Where(p => p.StartsWith(WarpDataPipelineKey(dataPipelineType, string.Empty))).ToList().ForEach(ReleasePipelineInner);
+            _dicDataPipeline.Keys.Where(p => p.StartsWith(WrapDataPipelineKey(dataPipelineType, string.Empty))).ToList().ForEach(ReleasePipelineInner);
         }
     }
 
@@ -76,5 +76,5 @@ public class DataPipelineService
         }
     }
 
-    private static string WarpDataPipelineKey(string dataPipelineType, string id) => $"{dataPipelineType}_{id}";
+    private static string WrapDataPipelineKey(string dataPipelineType, string id) => $"{dataPipelineType}_{id}";
 }

@@ -44,7 +44,7 @@ namespace TALDAREN.Framework.DataPipline.Services
             }
         }
 
-        public void ApplicationCahceKey(string key)
+        public void ApplyCacheKey(string key)
         {
             lock (this)
             {
@@ -57,7 +57,7 @@ namespace TALDAREN.Framework.DataPipline.Services
             }
         }
 
-        public void ReleaseCahceKey(string key)
+        public void ReleaseCacheKey(string key)
         {
             lock (this)
             {
