@@ -50,19 +50,18 @@ public class DataPipeline : IRunningControl
                       {
                           IDataPipelineParts<IDataPipelinePartsConfig>? cp = null;
 
-                          if (p is IDataPipelineParts<IDataPipelinePartsConfig>)
+                          if (p is IDataPipelineParts<IDataPipelinePartsConfig> parts)
                           {
-                              cp = (IDataPipelineParts<IDataPipelinePartsConfig>)p;
+                              cp = parts;
                           }
-                          else if (p is IPipelinePartsDecorator)
+                          else if (p is IPipelinePartsDecorator decorator)
                           {
-                              cp = ((IPipelinePartsDecorator)p).Inner as IDataPipelineParts<IDataPipelinePartsConfig>;
+                              cp = decorator.Inner;
                           }
 
-                          if (p is IQueueCacheable)
+                          if (p is IQueueCacheable cacheable)
                           {
-                              var info = new PipelineDebugInfo {PartsID = p.ID, IsQueuecaCheable = true, QueueLength = ((IQueueCacheable)p).CurrentQueueLength, Conifg = cp?.Config};
-                              return info;
+                              return new PipelineDebugInfo {PartsID = p.ID, IsQueuecaCheable = true, QueueLength = cacheable.CurrentQueueLength, Conifg = cp?.Config};
                           }
 
                           return new PipelineDebugInfo {PartsID = p.ID, IsQueuecaCheable = false, Conifg = cp?.Config};

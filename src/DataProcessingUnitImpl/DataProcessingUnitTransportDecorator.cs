@@ -16,7 +16,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
     {
         private readonly DataProcessingUnitBase _inner;
         private readonly PubSubClient _pubSubClient;
-        private readonly Microsoft.Extensions.Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly LimitQueueThreadPool<List<DataMessage>> _threadPool;
         private string? _inputTopic;
 
@@ -51,7 +51,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
             this._inner = inner ?? throw new ArgumentNullException(nameof(inner));
             this._pubSubClient = pubSubClient;
             this._pubSubClient.Init($"{inner.NodeType}:{inner.ID}", inner.Config.GroupName);
-            this._logger = WELDEREX.Threading.ApplicationLogging.CreateLogger(this.GetType().FullName);
+            this._logger = ApplicationLogging.CreateLogger(this.GetType().FullName);
             var limit = typeof(IAllowDiscard).IsAssignableFrom(inner.Config.GetType()) ? 1 : 5000;
             this._threadPool = new LimitQueueThreadPool<List<DataMessage>>(limit, ThreadPoolFunc);
         }

@@ -46,8 +46,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                         _logger.LogWarning(e, "Execute expression failed " + exp);
                     }
 
-                    var newMap = p.GetFlowDynamicParamMap();
-                    _lastFlowDynamicParamMap = newMap;
+                    _lastFlowDynamicParamMap = p.GetFlowDynamicParamMap();
                 });
 
             }

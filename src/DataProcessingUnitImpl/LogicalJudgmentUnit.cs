@@ -57,8 +57,7 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
                     p.UpdateProcessFlowInfo(this, payload, isFalseStop);
 
-                    var newMap = p.GetFlowDynamicParamMap();
-                    _lastFlowDynamicParamMap = newMap;
+                    _lastFlowDynamicParamMap = p.GetFlowDynamicParamMap();
                 });
             }
         }

@@ -116,9 +116,7 @@ public class ProcessingMethods
     /// <returns></returns>
     public int DAYS(object a, object b)
     {
-        int result = (int)Math.Ceiling((ToDateTime(a) - ToDateTime(b)).TotalDays);
-        return result;
-
+        return (int)Math.Ceiling((ToDateTime(a) - ToDateTime(b)).TotalDays);
     }
     public int YEAR(object a)
     {
@@ -382,7 +380,7 @@ public class ProcessingMethods
     {
         long minValue = Decimal.ToInt64(min);
         long maxValue = Decimal.ToInt64(max);
-        return (decimal)new Random().NextInt64(minValue, maxValue + 1);
+        return new Random().NextInt64(minValue, maxValue + 1);
     }
 
     public decimal ROUND(decimal value, decimal digits)

@@ -27,7 +27,7 @@ public class SIOTWriteDataProcessingUnit : DataProcessingUnitBase<SIOTWriteDataP
             {
                 Data = new Dictionary<string, object?>
                 {
-                    { "WrittenResultMapDataKey",writeRequest}
+                    { "WrittenResultMapDataKey",writtenResults}
                 }
             };
             p.UpdateProcessFlowInfo(this, resultPayload, false);

@@ -18,9 +18,9 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
                 var xmlValue = string.Empty;
                 try
                 {
-                    if (p.GetFlowDynamicParamMap().TryGetValue(base.Config.InputDataKey, out var inputVal) && inputVal is string)
+                    if (p.GetFlowDynamicParamMap().TryGetValue(base.Config.InputDataKey, out var inputVal) && inputVal is string text)
                     {
-                        xmlValue = inputVal as string;
+                        xmlValue = text;
                         var outputVal = ParseXMLToPathValueDictionary(xmlValue);
                         p.UpdateProcessFlowInfo(this, new ProcessFlowPayload() { Data = outputVal });
                     }

@@ -30,14 +30,14 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
                 _interpreter.SetVariable(name, null);
                 return;
             }
-            if (value is decimal)
+            if (value is decimal d)
             {
-                _interpreter.SetVariable(name, (decimal)value);
+                _interpreter.SetVariable(name, d);
                 return;
             }
-            if (value is bool)
+            if (value is bool b)
             {
-                _interpreter.SetVariable(name, (bool)value);
+                _interpreter.SetVariable(name, b);
                 return;
             }
             if (value is string str)
@@ -45,12 +45,12 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
                 _interpreter.SetVariable(name, str);
                 return;
             }
-            if (value is DateTime)
+            if (value is DateTime dt)
             {
-                _interpreter.SetVariable(name, (DateTime)value);
+                _interpreter.SetVariable(name, dt);
                 return;
             }
-            if (decimal.TryParse((value != null) ? value.ToString() : null, NumberStyles.Float, CultureInfo.CurrentCulture, out var number))
+            if (decimal.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.CurrentCulture, out var number))
             {
                 _interpreter.SetVariable(name, number);
                 return;

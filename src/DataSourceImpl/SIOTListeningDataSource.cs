@@ -184,7 +184,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
             return null;
         }
 
-        var dueTime = TimeSpan.FromMilliseconds((long)MaxSupportedTimeout);
+        var dueTime = TimeSpan.FromMilliseconds(MaxSupportedTimeout);
         if (effectiveDateTime > nowDateTime)
         {
             dueTime = effectiveDateTime - nowDateTime;
@@ -246,7 +246,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
                     break;
 
                 case TimeUnit.秒:
-                    return (TimeSpan.FromSeconds(interval.Value), TimeSpan.FromMilliseconds((long)MaxSupportedTimeout));
+                    return (TimeSpan.FromSeconds(interval.Value), TimeSpan.FromMilliseconds(MaxSupportedTimeout));
 
                 default:
                     return null;
@@ -255,20 +255,20 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
             dueTime = late - nowDateTime;
         }
 
-        return (TimeSpan.FromMilliseconds(Math.Ceiling(dueTime.TotalMilliseconds)), TimeSpan.FromMilliseconds((long)MaxSupportedTimeout));
+        return (TimeSpan.FromMilliseconds(Math.Ceiling(dueTime.TotalMilliseconds)), TimeSpan.FromMilliseconds(MaxSupportedTimeout));
     }
 
     public static bool TimerTimeSpanAdjustment(ref TimeSpan dueTime, ref TimeSpan period)
     {
         bool exec = true;
-        if ((long)dueTime.TotalMilliseconds > 0xfffffffe)
+        if ((long)dueTime.TotalMilliseconds > MaxSupportedTimeout)
         {
-            dueTime = TimeSpan.FromMilliseconds(0xfffffffe);
+            dueTime = TimeSpan.FromMilliseconds(MaxSupportedTimeout);
             exec = false;
         }
-        if ((long)period.TotalMilliseconds > 0xfffffffe)
+        if ((long)period.TotalMilliseconds > MaxSupportedTimeout)
         {
-            period = TimeSpan.FromMilliseconds(0xfffffffe);
+            period = TimeSpan.FromMilliseconds(MaxSupportedTimeout);
         }
         return exec;
     }
@@ -324,7 +324,7 @@ public class SIOTListeningDataSource : DynamicExpressoDataSource<SIOTListeningDa
                 // 执行计算
                 result = this.ExecuteExpression(this.Config.Expression);
                 // 无值情况会导致报错
-                current = result != null && (bool)result;
+                current = result == true;
             }
             else
             {

@@ -48,8 +48,7 @@ namespace TALDAREN.Framework.DataPipline.Services
         {
             lock (this)
             {
-                int num = 0;
-                if (!_dataReferenceCountMap.TryGetValue(key, out num))
+                if (!_dataReferenceCountMap.TryGetValue(key, out var num))
                 {
                     _lockerMap[key] = new object();
                 }
@@ -61,8 +60,7 @@ namespace TALDAREN.Framework.DataPipline.Services
         {
             lock (this)
             {
-                int value = 0;
-                _dataReferenceCountMap.TryGetValue(key, out value);
+                _dataReferenceCountMap.TryGetValue(key, out var value);
                 _dataReferenceCountMap[key] = --value;
                 if (value <= 0)
                 {
