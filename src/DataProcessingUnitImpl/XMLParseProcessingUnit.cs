@@ -88,17 +88,17 @@ namespace TALDAREN.Framework.DataPipline.DataProcessingUnitImpl
 
                 foreach (var key in childNodes.Keys)//处理相同名称的子元素
                 {
-                    var childnodes = childNodes[key];
-                    for (var i = 0; i < childnodes.Count; i++)
+                    var sameNameNodes = childNodes[key];
+                    for (var i = 0; i < sameNameNodes.Count; i++)
                     {
-                        if (childnodes[i].HasChildNodes || childnodes[i].NodeType is XmlNodeType.Element or XmlNodeType.Comment)
+                        if (sameNameNodes[i].HasChildNodes || sameNameNodes[i].NodeType is XmlNodeType.Element or XmlNodeType.Comment)
                         {
-                            var nextPreFix = childnodes.Count > 1 ? JoinPrefix(prefix, $"{childnodes[i].Name}[{i}]", true) : JoinPrefix(prefix, childnodes[i].Name ?? "", true);
-                            ParseXmlNode(childnodes[i], nextPreFix, dict);
+                            var nextPrefix = sameNameNodes.Count > 1 ? JoinPrefix(prefix, $"{sameNameNodes[i].Name}[{i}]", true) : JoinPrefix(prefix, sameNameNodes[i].Name ?? "", true);
+                            ParseXmlNode(sameNameNodes[i], nextPrefix, dict);
                         }
                         else
                         {
-                            ParseXmlNode(childnodes[i], prefix, dict);
+                            ParseXmlNode(sameNameNodes[i], prefix, dict);
                         }
                     }
 

@@ -50,10 +50,10 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
             if (_exec)
                 ExecuteSource();
 
-            var parse = GetDueTimeAndPeriod(nowDateTime, Config.EffectiveDateTime, Config.FrequencyValue, Config.FrequencyUnit);
-            if (parse is not null)
+            var dueTimeAndPeriod = GetDueTimeAndPeriod(nowDateTime, Config.EffectiveDateTime, Config.FrequencyValue, Config.FrequencyUnit);
+            if (dueTimeAndPeriod is not null)
             {
-                var (dueTime, period) = parse.Value;
+                var (dueTime, period) = dueTimeAndPeriod.Value;
                 _exec = TimerTimeSpanAdjustment(ref dueTime, ref period);
                 if (Config.FrequencyUnit == TimeUnit.秒)
                 {
@@ -131,10 +131,10 @@ namespace TALDAREN.Framework.DataPipline.DataSourceImpl
                 this.ExpressionTags = tags.Where(x => _variableQueryService.CheckTagNameExistAsync(x).GetAwaiter().GetResult()).ToArray();
             }
 
-            var parse = GetDueTimeAndPeriod(DateTime.Now, Config.EffectiveDateTime, Config.FrequencyValue, Config.FrequencyUnit);
-            if (parse is not null)
+            var dueTimeAndPeriod = GetDueTimeAndPeriod(DateTime.Now, Config.EffectiveDateTime, Config.FrequencyValue, Config.FrequencyUnit);
+            if (dueTimeAndPeriod is not null)
             {
-                var (dueTime, period) = parse.Value;
+                var (dueTime, period) = dueTimeAndPeriod.Value;
                 _exec = TimerTimeSpanAdjustment(ref dueTime, ref period);
                 _timer.Change(dueTime, period);
             }
